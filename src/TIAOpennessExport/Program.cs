@@ -132,19 +132,18 @@ namespace TIAProjectExport
         }
         private static UInt32 GetAsVersion(string text)
         {
-            char separator = '.';
             string[] subs;
-            UInt32 result;
-            UInt32 result2;
-            UInt32 result3;
-            UInt32 result4;
+            UInt32 major;
+            UInt32 minor;
+            UInt32 build;
+            UInt32 revision;
 
-            subs = text.Split(separator);
-            result = Convert.ToUInt32(subs[0]);
-            result2 = Convert.ToUInt32(subs[1]);
-            result3 = Convert.ToUInt32(subs[2]);
-            result4 = Convert.ToUInt32(subs[3]);
-            return (result << 24) | (result2 << 16) | (result3 << 8) | result4;
+            subs = text.Split('.');
+            major = Convert.ToUInt32(subs[0]);
+            minor = Convert.ToUInt32(subs[1]);
+            build = Convert.ToUInt32(subs[2]);
+            revision = Convert.ToUInt32(subs[3]);
+            return (major << 24) | (minor << 16) | (build << 8) | revision;
         }
         private static string GetTiaVersion(string path)
         {
