@@ -218,7 +218,7 @@ namespace TIAProjectExport
             }
             // Some times the registry key is empty, so find latest available.
             string[] versions;
-            uint currentVersion = 0; ;
+            uint currentVersion = 0;
 
             versions = tiaApiKey.GetSubKeyNames();
             foreach (string subKey in versions)
@@ -903,7 +903,7 @@ namespace TIAProjectExport
                 else if (input.StartsWith("output", StringComparison.OrdinalIgnoreCase))
                 {
                     FExportPath = input.Remove(0, 6).Trim();
-                    Console.WriteLine("VS_OK=Ok");;
+                    Console.WriteLine("VS_OK=Ok");
                 }
                 else if (input.StartsWith("export", StringComparison.OrdinalIgnoreCase))
                 {
