@@ -808,16 +808,16 @@ namespace TIAProjectExport
         }
         private static void ExportTagTables(TagTableComposition ATables, XmlElement AParent)
         {
-            foreach (TagTable tablet in ATables)
+            foreach (TagTable table in ATables)
             {
-                string filename = String.Format(@"{0:X8}.xml", tablet.Name.GetHashCode());
+                string filename = String.Format(@"{0:X8}.xml", table.Name.GetHashCode());
                 FileInfo fi = new FileInfo(Path.Combine(FExportPath, filename));
                 if (FVerbose)
-                    Console.WriteLine("Exporting tag table '{0}' => {1}", tablet.Name, filename);
-                tablet.Export(fi, ExportOptions.WithDefaults|ExportOptions.WithReadOnly);
+                    Console.WriteLine("Exporting tag table '{0}' => {1}", table.Name, filename);
+                table.Export(fi, ExportOptions.WithDefaults|ExportOptions.WithReadOnly);
 
                 XmlElement el = AParent.OwnerDocument.CreateElement(string.Empty, "VAR_TABLE", string.Empty);
-                el.SetAttribute("name", tablet.Name);
+                el.SetAttribute("name", table.Name);
                 el.SetAttribute("path", filename);
                 AParent.AppendChild(el);
             }
