@@ -86,13 +86,13 @@ namespace TIAProjectExport
         } 
         private static bool ParseArg(string[] args)
         {
-            bool AHelp = false;
+            bool help = false;
             foreach (string s in args)
             {
                 if (s == "/help")
-                    AHelp = true;
+                    help = true;
                 else if (s == "/?")
-                    AHelp = true;
+                    help = true;
                 else if (s == "/verbose")
                     FVerbose = true;
                 else if (s.StartsWith("/out="))
@@ -113,9 +113,9 @@ namespace TIAProjectExport
                     FDeviceName = s;
             }
 
-            if (AHelp)
+            if (help)
                 ShowHelp();
-            return AHelp;
+            return help;
         }
         private static void SetExit(string msg)
         {
